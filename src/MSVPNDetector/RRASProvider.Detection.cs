@@ -26,13 +26,21 @@ namespace MSVPNDetector
 
 
         /// <summary>
-        /// Registers the cancellation callback before the watcher exists. If the token is already
-        /// cancelled, the callback runs at once while the watcher is still null, and the watcher
-        /// created below stays enabled.
+        /// Registers the cancellation callback once the watcher is enabled. If the token is already
+        /// cancelled, the callback runs at once and stops the watcher that was just created.
         /// </summary>
         public void Start(IDetectorObservationListener<RRASDetectorObservation> observationListener)
         {
             this.Listener = observationListener;
+
+            // XPath filter over the System log that keeps only events whose provider is
+            // RemoteAccess. Matching on event ID happens in GetDataEvent.
+            string query = "*[System[Provider[@Name = 'RemoteAccess']]]";
+            EventLogQuery eventsQuery = new EventLogQuery("System", PathType.LogName, query);
+
+            EventLogWatcher = new EventLogWatcher(eventsQuery);
+            EventLogWatcher.EventRecordWritten += new EventHandler<EventRecordWrittenEventArgs>(GetDataEvent);
+            EventLogWatcher.Enabled = true;
 
             this.Listener.CancellationToken.Register(() =>
             {
@@ -42,14 +50,6 @@ namespace MSVPNDetector
                     EventLogWatcher = null;
                 }
             });
-            // XPath filter over the System log that keeps only events whose provider is
-            // RemoteAccess. Matching on event ID happens in GetDataEvent.
-            string query = "*[System[Provider[@Name = 'RemoteAccess']]]";
-            EventLogQuery eventsQuery = new EventLogQuery("System", PathType.LogName, query);
-
-            EventLogWatcher = new EventLogWatcher(eventsQuery);
-            EventLogWatcher.EventRecordWritten += new EventHandler<EventRecordWrittenEventArgs>(GetDataEvent);
-            EventLogWatcher.Enabled = true;
         }
 
 
@@ -184,8 +184,7 @@ namespace MSVPNDetector
         }
 
         /// <summary>
-        /// Listener.CanRunInEnvironment is initialised to true and is not changed in this code, so
-        /// this reports available.
+        /// Reports unavailable when the folder handed to UseLocation does not exist.
         /// </summary>
         public ProviderAvailabilityResult CanRunInEnvironment
         {
@@ -236,7 +235,7 @@ namespace MSVPNDetector
 
         public void UseLocation(string pathToDetectorFolder)
         {
-
+            listener.CanRunInEnvironment = System.IO.Directory.Exists(pathToDetectorFolder);
         }
 
         #endregion Observation management

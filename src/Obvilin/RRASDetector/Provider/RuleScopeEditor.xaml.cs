@@ -52,16 +52,16 @@ namespace Obvilin.RRASDetector.Provider
         }
 
         /// <summary>
-        /// Distinct runs before Trim, so "bob" and " bob" both survive as "bob". Entries differing
-        /// only in case also survive and become duplicates once the rule lowercases them. An empty
-        /// or all-blank box stores null, which means all accounts.
+        /// Entries are trimmed, then blank ones dropped, then duplicates removed ignoring case, so
+        /// "bob, Bob" stores one account. An empty or all-blank box stores null, which means all
+        /// accounts.
         /// </summary>
         public void SaveChangesToRule(RRASDetectorRule rule)
         {
             string[] accountsSplit = this.txtBoxAccounts.Text.Split(',')
-                                                             .Distinct()
+                                                             .Select(s => s.Trim())
                                                              .Where(str => !String.IsNullOrWhiteSpace(str))
-                                                             .Select(s => s.Trim()).ToArray();
+                                                             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
             rule.Accounts = accountsSplit.Any() ? accountsSplit : null;
         }
