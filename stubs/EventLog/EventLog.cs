@@ -100,7 +100,6 @@ namespace System.Diagnostics.Eventing.Reader
         public static void Write(string logName, string eventXml)
         {
             XDocument plainEvent = XDocument.Parse(eventXml);
-            plainEvent.Descendants().Attributes().Where(a => a.IsNamespaceDeclaration).Remove();
             foreach (XElement element in plainEvent.Descendants())
             {
                 element.Name = element.Name.LocalName;
