@@ -66,11 +66,11 @@ namespace MSVPNDetector
             XNamespace ns = "http://schemas.microsoft.com/win/2004/08/events/event";
 
             // Picks the one EventData element that has Data children. If there is none,
-            // SingleOrDefault gives null and the next call throws. If there are several,
-            // SingleOrDefault throws.
+            // eventData is null, which events other than 20271 and 20274 never read. If there
+            // are several, SingleOrDefault throws.
             List<XElement> eventData = eventXML.Root.Elements(ns + "EventData")
                 .SingleOrDefault(e => e.Element(ns + "Data") != null)
-                .Elements(ns + "Data")
+                ?.Elements(ns + "Data")
                 .ToList();
             // TimeCreated SystemTime is an ISO 8601 UTC string. Parse turns it into local time,
             // and ToUniversalTime brings it back to UTC for the observation.

@@ -38,12 +38,15 @@ namespace MSVPNDetector.Tests
             return listener;
         }
 
+        /// <summary>
+        /// A null user writes an event with no EventData.
+        /// </summary>
         private static void Write(int eventId, string user, string provider = "RemoteAccess")
         {
             EventLogStandIn.Write("System",
                 "<Event xmlns='http://schemas.microsoft.com/win/2004/08/events/event'><System><Provider Name='" + provider + "' />" +
                 "<EventID Qualifiers='0'>" + eventId + "</EventID><TimeCreated SystemTime='2026-12-13T10:15:30.5000000Z' /></System>" +
-                "<EventData><Data>7</Data><Data>" + user + "</Data><Data>192.0.2.10</Data><Data>691</Data></EventData></Event>");
+                (user == null ? "" : "<EventData><Data>7</Data><Data>" + user + "</Data><Data>192.0.2.10</Data><Data>691</Data></EventData>") + "</Event>");
         }
 
         [Fact]
@@ -72,6 +75,7 @@ namespace MSVPNDetector.Tests
             using (RecordingListener listener = Start())
             {
                 Write(20272, "alice");
+                Write(20106, null);
                 Write(20271, "alice", "OtherProvider");
                 Write(20271, " ");
 
