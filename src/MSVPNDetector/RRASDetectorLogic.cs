@@ -40,7 +40,7 @@ namespace MSVPNDetector
         }
     }
 
-    internal class Listener
+    internal class DetectorEnvironment
     {
         public bool CanRunInEnvironment = true;
     }

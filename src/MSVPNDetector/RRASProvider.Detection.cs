@@ -17,7 +17,7 @@ namespace MSVPNDetector
     public class VPNDetector : IDetector<RRASDetectorRule, RRASDetectorObservation>
     {
         private RRASDetectorUI _ui = new RRASDetectorUI();
-        private readonly Listener listener = new Listener();
+        private readonly DetectorEnvironment environment = new DetectorEnvironment();
 
         private EventLogWatcher EventLogWatcher;
         private IDetectorObservationListener<RRASDetectorObservation> Listener;
@@ -190,7 +190,7 @@ namespace MSVPNDetector
         {
             get
             {
-                if (!listener.CanRunInEnvironment)
+                if (!environment.CanRunInEnvironment)
                 {
                     return ProviderAvailabilityResult.IsUnavailableBecause("the Detector folder does not exist", new DiagnosticMessage[0]);
                 }
@@ -235,7 +235,7 @@ namespace MSVPNDetector
 
         public void UseLocation(string pathToDetectorFolder)
         {
-            listener.CanRunInEnvironment = System.IO.Directory.Exists(pathToDetectorFolder);
+            environment.CanRunInEnvironment = System.IO.Directory.Exists(pathToDetectorFolder);
         }
 
         #endregion Observation management
