@@ -39,7 +39,7 @@ namespace MSVPNDetector
             EventLogQuery eventsQuery = new EventLogQuery("System", PathType.LogName, query);
 
             EventLogWatcher = new EventLogWatcher(eventsQuery);
-            EventLogWatcher.EventRecordWritten += new EventHandler<EventRecordWrittenEventArgs>(GetDataEvent);
+            EventLogWatcher.EventRecordWritten += GetDataEvent;
             EventLogWatcher.Enabled = true;
 
             this.Listener.CancellationToken.Register(() =>
@@ -144,11 +144,11 @@ namespace MSVPNDetector
 
         /// <summary>
         /// An observation is valid only with a non-default timestamp and a user and IP that are not
-        /// blank. The null comparison on a DateTime is always true.
+        /// blank.
         /// </summary>
         public bool CheckIfObservationIsValid(RRASDetectorObservation observation)
         {
-            if(observation.UTCTimestamp != DateTime.MinValue && observation.UTCTimestamp != null && !string.IsNullOrWhiteSpace(observation.User) && !string.IsNullOrWhiteSpace(observation.IP))
+            if(observation.UTCTimestamp != DateTime.MinValue && !string.IsNullOrWhiteSpace(observation.User) && !string.IsNullOrWhiteSpace(observation.IP))
             {
                 return true;
             }

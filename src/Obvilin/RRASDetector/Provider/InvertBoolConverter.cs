@@ -14,16 +14,11 @@ namespace Obvilin.RRASDetector.Provider
         /// </summary>
         public Object Convert(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
         {
-            bool bValue = false;
             if (value is bool)
             {
-                bValue = !(bool)value;
+                return !(bool)value;
             }
-            else
-            {
-                return false;    // default when there is no real value
-            }
-            return bValue;
+            return false;    // default when there is no real value
         }
 
         public Object ConvertBack(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)
