@@ -1,12 +1,6 @@
 using Obvilin.ProviderInterface;
 using System.Threading;
-using System.Diagnostics.Eventing.Reader;
-using System.Collections.Concurrent;
-using System.Xml.XPath;
-using System.Xml.Schema;
-using System.Security.AccessControl;
 using Obvilin.RRASDetector.Provider;
-using System.Windows.Markup;
 
 namespace MSVPNDetector
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.Linq;
 using System.Xml.Linq;
-using System.Security.Principal;
-using System.Security.AccessControl;
 using Obvilin.ProviderInterface;
 
 namespace MSVPNDetector
