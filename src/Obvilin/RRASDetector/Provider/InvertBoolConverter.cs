@@ -4,7 +4,7 @@ using System.Windows.Data;
 namespace Obvilin.RRASDetector.Provider
 {
     /// <summary>
-    /// A standard IValueConvertor that lets a bool be inverted through XAML bindings.
+    /// A standard IValueConverter that lets a bool be inverted through XAML bindings.
     /// Useful for editing rules, where the UI often wants to operate through 'Ignore X instead of Only X'.
     /// </summary>
     public class InvertBoolConverter : IValueConverter
